@@ -14,11 +14,12 @@ if (args.Length < 2)
 }
 var package = File.ReadAllBytes(args[0]);
 var name = Path.GetFileName(args[0]);
+var packagePath = "/desktop/" + Uri.EscapeDataString(name);
 var port = args.Length > 2 ? int.Parse(args[2]) : 8765;
 var latest = JsonSerializer.SerializeToUtf8Bytes(new
 {
     version = args[1],
-    app = new { url = "/desktop/" + Uri.EscapeDataString(name), sha256 = Convert.ToHexString(SHA256.HashData(package)), size = package.LongLength },
+    app = new { url = packagePath, sha256 = Convert.ToHexString(SHA256.HashData(package)), size = package.LongLength },
 });
 
 using var listener = new HttpListener();
@@ -31,7 +32,7 @@ while (true)
     var body = ctx.Request.Url!.AbsolutePath switch
     {
         "/desktop/latest.json" => latest,
-        var p when p == "/desktop/" + Uri.EscapeDataString(name) => package,
+        var p when p == packagePath => package,
         _ => null,
     };
     Console.WriteLine($"{ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} {(body is null ? 404 : 200)}");
