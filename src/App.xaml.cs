@@ -46,10 +46,11 @@ public partial class App : Application
             return;
 
         var accent = (Color)ColorConverter.ConvertFromString(s.Item1);
+        var second = (Color)ColorConverter.ConvertFromString(s.Item2);
         var onAccent = (Color)ColorConverter.ConvertFromString(s.Item3);
         Resources["AccentColor"] = accent;
         Resources["GoldBrush"] = new SolidColorBrush(accent);
-        Resources["AccentGradient"] = new SolidColorBrush(accent);
+        Resources["AccentGradient"] = new LinearGradientBrush(accent, second, 0);
         Resources["OnAccentBrush"] = new SolidColorBrush(onAccent);
     }
 }
