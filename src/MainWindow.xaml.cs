@@ -1,4 +1,3 @@
-#pragma warning disable CS8618
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -41,9 +40,7 @@ public partial class MainWindow
         InitializeComponent();
 
         VersionText.Text = Installer.HasPayload ? "VERSION " + Installer.Version : "CHECKING THE LATEST VERSION…";
-        {
-            LocationText.Text = "Installs for you only (no admin needed) to " + Installer.InstallDir;
-        }
+        LocationText.Text = "Installs for you only (no admin needed) to " + Installer.InstallDir;
 
         if (Installer.IsInstalled)
         {
