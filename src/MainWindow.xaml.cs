@@ -90,7 +90,7 @@ public partial class MainWindow
     /// <summary>Builds without a bundled payload fetch the release info only to
     /// show which version will be installed; the download itself happens in
     /// <see cref="Installer.InstallAsync"/>. Best-effort.</summary>
-    async System.Threading.Tasks.Task ShowLatestVersionAsync()
+    async Task ShowLatestVersionAsync()
     {
         // Builds with a bundled payload already show their version from the constructor.
         if (Installer.HasPayload) return;
@@ -102,13 +102,13 @@ public partial class MainWindow
         {
             Installer.Log("latest.json: " + ex.Message);
             VersionText.Text = "CAN'T REACH PLAYONLINE.EXAMPLE RIGHT NOW";
-            VersionText.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");
+            VersionText.Foreground = (Brush)FindResource("DangerBrush");
         }
     }
 
-    void Install_Click(object sender, System.Windows.RoutedEventArgs e) => RunInstall(update: false);
+    void Install_Click(object sender, RoutedEventArgs e) => RunInstall(update: false);
 
-    async System.Threading.Tasks.Task RunInstall(bool update)
+    async Task RunInstall(bool update)
     {
         // This guard stops a second run from starting while one is in progress. Close_Click also
         // refuses to close while it is set.
@@ -123,7 +123,7 @@ public partial class MainWindow
         try
         {
             await Installer.InstallAsync(desktop, new Progress<(double, string)>(p => SetProgress(p.Item1, p.Item2)));
-            await System.Threading.Tasks.Task.Delay(350);
+            await Task.Delay(350);
 
             if (!Installer.WebView2Installed())
                 WebViewNote.Visibility = Visibility.Visible;
@@ -133,7 +133,7 @@ public partial class MainWindow
                 Installer.Launch();
                 // Update mode launches the game and closes after a short delay. It never shows the
                 // done page.
-                if (update) { await System.Threading.Tasks.Task.Delay(500); Close(); return; }
+                if (update) { await Task.Delay(500); Close(); return; }
             }
 
             DoneTitle.Text = "You're all set";
@@ -148,7 +148,7 @@ public partial class MainWindow
         finally { _busy = false; }
     }
 
-    async void Uninstall_Click(object sender, System.Windows.RoutedEventArgs e)
+    async void Uninstall_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
         _busy = true;
@@ -157,7 +157,7 @@ public partial class MainWindow
         try
         {
             await Installer.UninstallAsync(RemoveData.IsChecked == true, new Progress<(double, string)>(p => SetProgress(p.Item1, p.Item2)));
-            await System.Threading.Tasks.Task.Delay(300);
+            await Task.Delay(300);
             DoneTitle.Text = "Crate Blitz was removed";
             DoneText.Text = "Thanks for playing. You can still play any time at playonline.example.";
             // After removal there is nothing to launch.
@@ -172,16 +172,16 @@ public partial class MainWindow
         finally { _busy = false; }
     }
 
-    void Play_Click(object sender, System.Windows.RoutedEventArgs e) { Installer.Launch(); Close(); }
-    void Retry_Click(object sender, System.Windows.RoutedEventArgs e)
+    void Play_Click(object sender, RoutedEventArgs e) { Installer.Launch(); Close(); }
+    void Retry_Click(object sender, RoutedEventArgs e)
     {
         // Retry returns to the page this mode started from. Update mode falls back to the welcome
         // page.
         if (_mode == SetupMode.Uninstall) ShowPage(UninstallPage);
         else ShowPage(WelcomePage);
     }
-    void Close_Click(object sender, System.Windows.RoutedEventArgs e) { if (!_busy) Close(); }
-    void Minimize_Click(object sender, System.Windows.RoutedEventArgs e) => WindowState = System.Windows.WindowState.Minimized;
+    void Close_Click(object sender, RoutedEventArgs e) { if (!_busy) Close(); }
+    void Minimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     void Link_Navigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
     {
         // UseShellExecute is needed for a URL to open in the default browser, because .NET
@@ -201,9 +201,9 @@ public partial class MainWindow
         // Fade in and slide 24px in from the right.
         var slide = new TranslateTransform(24, 0);
         page.RenderTransform = slide;
-        var ease = new QuinticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
+        var ease = new QuinticEase { EasingMode = EasingMode.EaseOut };
         page.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(320)) { EasingFunction = ease });
-        slide.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, new DoubleAnimation(24, 0, TimeSpan.FromMilliseconds(480)) { EasingFunction = ease });
+        slide.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(24, 0, TimeSpan.FromMilliseconds(480)) { EasingFunction = ease });
     }
 
     void SetProgress(double fraction, string status)
@@ -213,7 +213,7 @@ public partial class MainWindow
         // The animation has no From value, so it runs from the bar's current value and consecutive
         // reports glide rather than jump.
         Bar.BeginAnimation(System.Windows.Controls.Primitives.RangeBase.ValueProperty,
-            new DoubleAnimation(value, TimeSpan.FromMilliseconds(240)) { EasingFunction = new CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+            new DoubleAnimation(value, TimeSpan.FromMilliseconds(240)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         Percent.Text = $"{value:0}%";
         var sep = status.IndexOf('|');
         var mainText = sep < 0 ? status : status[..sep];
@@ -239,20 +239,20 @@ public partial class MainWindow
             // The resource length is part of the name, so a cached copy is reused only while it
             // matches the embedded video.
             var path = Path.Combine(Path.GetTempPath(), $"CrateBlitzSetup-bg-{res.Length}.mp4");
-            if (!System.IO.File.Exists(path) || new FileInfo(path).Length != res.Length)
+            if (!File.Exists(path) || new FileInfo(path).Length != res.Length)
             {
                 // The file is written under a ".part" name and then moved, so a copy cut short
                 // never sits under the final name.
                 var tmp = path + ".part";
-                await using (var f = System.IO.File.Create(tmp)) await res.CopyToAsync(f);
-                System.IO.File.Move(tmp, path, overwrite: true);
+                await using (var f = File.Create(tmp)) await res.CopyToAsync(f);
+                File.Move(tmp, path, overwrite: true);
             }
 
             // Handlers are attached before Source is set so that MediaOpened and MediaFailed
             // cannot be missed.
             Bg.MediaOpened += (_, _) =>
             {
-                var ease = new QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
+                var ease = new QuadraticEase { EasingMode = EasingMode.EaseOut };
                 VideoLayer.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(900)) { EasingFunction = ease });
                 Scrim.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(600)) { EasingFunction = ease });
                 // The ambient blobs give way to the video.
@@ -260,7 +260,7 @@ public partial class MainWindow
                 Blob2.BeginAnimation(OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(900)));
             };
             // MediaElement has no loop setting, so playback rewinds and restarts on each end.
-            Bg.MediaEnded += (_, _) => { Bg.Position = System.TimeSpan.Zero; Bg.Play(); };
+            Bg.MediaEnded += (_, _) => { Bg.Position = TimeSpan.Zero; Bg.Play(); };
             Bg.MediaFailed += (_, _) => VideoLayer.Visibility = Visibility.Collapsed;
             Bg.Source = new Uri(path);
             // LoadedBehavior is Manual in the XAML, so nothing plays until this call.
@@ -287,7 +287,7 @@ public partial class MainWindow
         // The casts depend on the XAML order of the TransformGroup: scale first, then translate.
         var scale = (ScaleTransform)t.Children[0];
         var slide = (TranslateTransform)t.Children[1];
-        var flow = new SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut };
+        var flow = new SineEase { EasingMode = EasingMode.EaseInOut };
         slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-5, 5, TimeSpan.FromSeconds(2.4))
         { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = flow });
         var breathe = new DoubleAnimation(1.0, 1.04, TimeSpan.FromSeconds(2.4))
@@ -299,7 +299,7 @@ public partial class MainWindow
         Drift(Blob2, -70, -50, 11.0);
 
         // Window entrance: the content fades in.
-        var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(500)) { EasingFunction = new QuinticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } };
+        var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(500)) { EasingFunction = new QuinticEase { EasingMode = EasingMode.EaseOut } };
         ((Border)Content).BeginAnimation(OpacityProperty, fade);
     }
 
@@ -311,7 +311,7 @@ public partial class MainWindow
         {
             // The template is applied first so that FindName can locate "Sweep" inside it.
             Bar.ApplyTemplate();
-            var sweep = (Bar.Template as ControlTemplate)?.FindName("Sweep", Bar) as System.Windows.Shapes.Rectangle;
+            var sweep = Bar.Template?.FindName("Sweep", Bar) as System.Windows.Shapes.Rectangle;
             if (sweep == null) return;
             var move = new TranslateTransform(-120, 0);
             sweep.RenderTransform = move;
@@ -320,7 +320,7 @@ public partial class MainWindow
             move.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-120, 640, new Duration(TimeSpan.FromSeconds(2.2)))
             {
                 RepeatBehavior = RepeatBehavior.Forever,
-                EasingFunction = new SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut },
+                EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut },
             });
         }
         catch (Exception ex)
@@ -332,23 +332,23 @@ public partial class MainWindow
     // The glows take the current accent colour.
     void TintGlows()
     {
-        var accent = (System.Windows.Media.Color)System.Windows.Application.Current.Resources["AccentColor"];
+        var accent = (Color)Application.Current.Resources["AccentColor"];
         foreach (var blob in new[] { Blob1, Blob2, LogoGlow })
-            if (blob.Fill is System.Windows.Media.RadialGradientBrush rg && !rg.IsFrozen)
+            if (blob.Fill is RadialGradientBrush rg && !rg.IsFrozen)
             {
                 // Stop 0 is the centre and stop 1 the transparent edge. The logo glow keeps the
                 // 0x88 alpha from the XAML, and the blobs are fully opaque.
-                rg.GradientStops[0].Color = System.Windows.Media.Color.FromArgb(
+                rg.GradientStops[0].Color = Color.FromArgb(
                     ReferenceEquals(blob, LogoGlow) ? (byte)0x88 : (byte)0xff,
                     accent.R, accent.G, accent.B);
-                rg.GradientStops[1].Color = System.Windows.Media.Color.FromArgb(0, accent.R, accent.G, accent.B);
+                rg.GradientStops[1].Color = Color.FromArgb(0, accent.R, accent.G, accent.B);
             }
     }
 
     static void Drift(FrameworkElement blob, double dx, double dy, double seconds)
     {
         var t = (TranslateTransform)blob.RenderTransform;
-        var ease = new SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut };
+        var ease = new SineEase { EasingMode = EasingMode.EaseInOut };
         t.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, dx, TimeSpan.FromSeconds(seconds))
         { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = ease });
         // The Y period is 1.3 times the X period, for example 9s and 11.7s, so the two axes drift
